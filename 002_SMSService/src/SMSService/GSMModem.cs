@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Configuration;
 using System.Diagnostics;
 using SMSService.Properties;
+using SMSConfigurator;
 
 namespace SMSService
 {
@@ -1084,7 +1085,6 @@ namespace SMSService
             modemSerialPort.WriteTimeout = 3000;
             // DTR and RTS are raised because many modems ignore commands unless these lines are
             // set.
-            modemSerialPort.ReceivedBytesThreshold = 1;
             modemSerialPort.DtrEnable = true;
             modemSerialPort.RtsEnable = true;
 
