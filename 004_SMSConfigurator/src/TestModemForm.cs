@@ -60,7 +60,6 @@ namespace SMSConfigurator
                 port.BaudRate = 9600;
                 port.ReadTimeout = 5000;
                 port.WriteTimeout = 5000;
-                port.ReceivedBytesThreshold = 1;
                 port.DtrEnable = true;
                 port.RtsEnable = true;
                 port.Open();
@@ -68,9 +67,10 @@ namespace SMSConfigurator
                 // Echo is switched off first so later replies hold only the modem's answer, not
                 // the sent command. An OK here is the only check that a modem is present.
                 port.WriteLine("ATE0\r"); Thread.Sleep(500);
-                // ReadExisting returns only what is already buffered and does not wait, so each
-                // command is followed by a fixed sleep to let the reply arrive.
-                string found = port.ReadExisting();
+                // Only what is already buffered is read, without waiting (Mono's ReadExisting waits
+                // on an empty buffer), so each command is followed by a fixed sleep to let the reply
+                // arrive.
+                string found = port.BytesToRead > 0 ? port.ReadExisting() : string.Empty;
 
                 if (found.Contains("OK"))
                 {
