@@ -8,33 +8,13 @@ using System.Data.OleDb;
 /// </summary>
 public class SMSWebService
 {
-    private OleDbConnection CreateConnection()
-    {
-        return new OleDbConnection(ConfigurationManager.ConnectionStrings["SMSServer"].ConnectionString);
-    }
-
     /// <summary>
     /// Returns the ID of the user with this nick and password hash, or -1 when none matches.
     /// </summary>
     public int IsUserDataCorrect(string userName, string md5Password)
     {
-        OleDbConnection connection = CreateConnection();
-        try
-        {
-            connection.Open();
-            OleDbCommand command = connection.CreateCommand();
-            command.CommandText = "SELECT ID FROM UserList WHERE usNick = ? AND usPassword = ?";
-            command.Parameters.AddWithValue("@usNick", userName);
-            command.Parameters.AddWithValue("@usPassword", md5Password);
-            OleDbDataReader reader = command.ExecuteReader();
-            int userID = reader.Read() ? reader.GetInt32(0) : -1;
-            reader.Close();
-            return userID;
-        }
-        finally
-        {
-            connection.Close();
-        }
+        object userID = ReadFirstValue("SELECT ID FROM UserList WHERE usNick = ? AND usPassword = ?", userName, md5Password);
+        return userID == null ? -1 : Convert.ToInt32(userID);
     }
 
     /// <summary>
@@ -42,17 +22,26 @@ public class SMSWebService
     /// </summary>
     public string GetUserName(int userID)
     {
-        OleDbConnection connection = CreateConnection();
+        return (string)ReadFirstValue("SELECT usFullName FROM UserList WHERE ID = ?", userID) ?? string.Empty;
+    }
+
+    /// <summary>
+    /// The first column of the first row the query gives for these positional values, or null.
+    /// </summary>
+    private object ReadFirstValue(string sql, params object[] values)
+    {
+        OleDbConnection connection = new OleDbConnection(ConfigurationManager.ConnectionStrings["SMSServer"].ConnectionString);
         try
         {
             connection.Open();
             OleDbCommand command = connection.CreateCommand();
-            command.CommandText = "SELECT usFullName FROM UserList WHERE ID = ?";
-            command.Parameters.AddWithValue("@ID", userID);
+            command.CommandText = sql;
+            foreach (object value in values)
+                command.Parameters.AddWithValue("?", value);
             OleDbDataReader reader = command.ExecuteReader();
-            string userName = reader.Read() ? reader.GetString(0) : string.Empty;
+            object first = reader.Read() ? reader.GetValue(0) : null;
             reader.Close();
-            return userName;
+            return first;
         }
         finally
         {

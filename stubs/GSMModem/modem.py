@@ -15,7 +15,7 @@ ap.add_argument('--operator', default='23101')
 ap.add_argument('--signal', type=int, default=20)
 args = ap.parse_args()
 
-state = {'echo': True, 'cmee': 0, 'locked': args.pin is not None, 'csca': None, 'cmgf': 0,
+state = {'echo': True, 'cmee': 0, 'locked': args.pin is not None, 'csca': None,
          'cops_format': 0, 'ref': 0}
 memory = {}          # index -> [status, pdu]; status 0 unread, 1 read
 if args.inbox and os.path.exists(args.inbox):

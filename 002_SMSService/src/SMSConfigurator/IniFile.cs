@@ -26,14 +26,11 @@ namespace SMSConfigurator
 			foreach (string line in File.ReadAllLines(path))
 			{
 				string text = line.Trim();
-				if (text.StartsWith("[") && text.EndsWith("]"))
-					current = text.Substring(1, text.Length - 2).Trim();
-				else if (current != null && string.Equals(current, section, StringComparison.OrdinalIgnoreCase))
-				{
-					int index = text.IndexOf('=');
-					if (index > 0 && string.Equals(text.Substring(0, index).Trim(), key, StringComparison.OrdinalIgnoreCase))
-						return text.Substring(index + 1).Trim();
-				}
+				string name = SectionName(text);
+				if (name != null)
+					current = name;
+				else if (Same(current, section) && IsKey(text, key))
+					return text.Substring(text.IndexOf('=') + 1).Trim();
 			}
 			return defaultValue;
 		}
@@ -48,17 +45,17 @@ namespace SMSConfigurator
 			for (int i = 0; i < lines.Count; i++)
 			{
 				string text = lines[i].Trim();
-				if (text.StartsWith("[") && text.EndsWith("]"))
+				string name = SectionName(text);
+				if (name != null)
 				{
-					current = text.Substring(1, text.Length - 2).Trim();
-					if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase))
+					current = name;
+					if (Same(current, section))
 						sectionEnd = i + 1;
 					continue;
 				}
-				if (!string.Equals(current, section, StringComparison.OrdinalIgnoreCase))
+				if (!Same(current, section))
 					continue;
-				int index = text.IndexOf('=');
-				if (index > 0 && string.Equals(text.Substring(0, index).Trim(), key, StringComparison.OrdinalIgnoreCase))
+				if (IsKey(text, key))
 				{
 					lines[i] = key + "=" + value;
 					File.WriteAllLines(path, lines.ToArray());
@@ -74,6 +71,27 @@ namespace SMSConfigurator
 			}
 			lines.Insert(sectionEnd, key + "=" + value);
 			File.WriteAllLines(path, lines.ToArray());
+		}
+
+		/// <summary>
+		/// The name of a "[section]" line, or null for any other line.
+		/// </summary>
+		private static string SectionName(string text)
+		{
+			if (text.StartsWith("[") && text.EndsWith("]"))
+				return text.Substring(1, text.Length - 2).Trim();
+			return null;
+		}
+
+		private static bool IsKey(string text, string key)
+		{
+			int index = text.IndexOf('=');
+			return index > 0 && Same(text.Substring(0, index).Trim(), key);
+		}
+
+		private static bool Same(string name, string other)
+		{
+			return string.Equals(name, other, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 }
