@@ -108,6 +108,7 @@ namespace SMSServer.Tests
 			StringAssert.Contains("PIN code entered successfully", log);
 			StringAssert.Contains("SMS centre number set successfully", log);
 			StringAssert.Contains("Signal intensity: 62.5%", log);
+			StringAssert.DoesNotContain("Cannot read from COM port", log.Substring(wrongPinLog.Length));
 		}
 
 		[Test]

@@ -2000,13 +2000,14 @@ namespace SMSService
                 {
                     str = modemSerialPort.ReadLine();
                     // ReadLine returns the first line, then ReadExisting drains whatever is
-                    // buffered; the 100 ms pause gives the modem time to send the rest before the
-                    // buffer is seen as empty.
+                    // buffered (only when bytes are buffered, as ReadExisting on an empty buffer
+                    // waits out the read timeout); the 100 ms pause gives the modem time to send
+                    // the rest before the buffer is seen as empty.
                     while (str.Length > 0)
                     {
                         Thread.Sleep(100);
                         modemAnswer += str;
-                        str = modemSerialPort.ReadExisting();
+                        str = modemSerialPort.BytesToRead > 0 ? modemSerialPort.ReadExisting() : string.Empty;
                     }
 
                 }
