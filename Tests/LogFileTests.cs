@@ -42,6 +42,15 @@ namespace SMSServer.Tests
 		}
 
 		[Test]
+		public void ASavedFileThatCantBeOpenedIsReplacedByANewOne()
+		{
+			IniFile ini = NewIni("FileName=" + Path.Combine(TestDatabase.NewFolder(), "removed/old.log") + "\n");
+			Assert.IsTrue(LogFile.AddLog("an error", LogEvents.error));
+			LogFile.Close();
+			StringAssert.Contains("Error message: an error", File.ReadAllText(ini.ReadValue("LOG SETTINGS", "FileName", "")));
+		}
+
+		[Test]
 		public void ANewFileIsStartedPastTheSizeAndOnlyTheNewestFilesAreKept()
 		{
 			IniFile ini = NewIni("NrOfFiles=2\nFileSize=1\n");

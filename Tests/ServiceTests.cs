@@ -22,7 +22,7 @@ namespace SMSServer.Tests
 			public void Purge() { RemoveOldSentGroupSMS(); RemoveOldSentSimpleSMS(); RemoveOldReceivedSMS(); }
 		}
 
-		private string folder, database, outbox, wrongPinLog, log;
+		private string folder, database, outbox, wrongPinLog, log, portSettings;
 		private bool wrongPinStarted, started;
 		private string[] counts = new string[2];
 		private IniFile ini;
@@ -52,6 +52,7 @@ namespace SMSServer.Tests
 			ini = new IniFile(Path.Combine(folder, "DorvaLia.ini"));
 			ini.WriteValue("DATABASE", "SMSServerDBName", database);
 			ini.WriteValue("COM PORT", "PortName", port);
+			ini.WriteValue("COM PORT", "StopBits", "2");
 			ini.WriteValue("Modem", "PIN", "9999");
 			ini.WriteValue("Modem", "SMSService", "+421903333000");
 			ini.WriteValue("LOG SETTINGS", "NormalMsg", "True");
@@ -67,9 +68,9 @@ namespace SMSServer.Tests
 			ini.WriteValue("Modem", "PIN", "1234");
 			string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 			TestDatabase.Execute(database,
-				"INSERT INTO RecipientList (usName, usSurname, usPhoneNumber, usDescription) VALUES ('Jan', 'Novak', '+421 (905) 000001', ''), ('Eva', 'Mala', '0905000002', ''), ('Ivan', 'Bez', '', '');" +
+				"INSERT INTO RecipientList (usName, usSurname, usPhoneNumber, usDescription) VALUES ('Jan', 'Novak', '+421 (905) 000001', ''), (NULL, 'Mala', '0905000002', NULL), ('Ivan', 'Bez', '', '');" +
 				"INSERT INTO RecipientGroupRelations VALUES (1, 1), (2, 1), (3, 2);" +
-				"INSERT INTO GroupSMSList (recGroupID, egSMSText, egTimestamp, smsSent) VALUES (1, 'Meeting at ten', ?, 0), (1, '2;To group two', ?, 0);" +
+				"INSERT INTO GroupSMSList (recGroupID, egSMSText, egTimestamp, smsSent) VALUES (1, 'Meeting; at ten', ?, 0), (1, '2;To group two', ?, 0);" +
 				"INSERT INTO SimpleSMSList (usSenderPhone, usSMSText, usComputerName, usTimeStamp, smsSent) VALUES ('+421905000004', 'Single one', 'PC1', ?, 0);" +
 				"INSERT INTO SimpleSMSList (usSenderPhone, usSMSText, usComputerName, usTimeStamp, smsSent) VALUES ('0905', 'Old', 'PC1', '2000-01-01 00:00:00', 1);" +
 				"INSERT INTO SimpleSMSStates (recordID, usComputerName, smsState, smsTimestamp, smsMsgRef) VALUES (2, 'PC1', 0, '2000-01-01 00:00:00', '77');" +
@@ -80,8 +81,14 @@ namespace SMSServer.Tests
 
 			ServiceUnderTest service = new ServiceUnderTest();
 			started = service.StartSMSServer();
+			Process stty = Process.Start(new ProcessStartInfo("stty", "-F " + port + " -a") { UseShellExecute = false, RedirectStandardOutput = true });
+			portSettings = stty.StandardOutput.ReadToEnd();
 			service.SendGroup();
 			service.SendSingle();
+			// While received SMS can't be stored they stay in the modem for the next pass.
+			TestDatabase.Execute(database, "ALTER TABLE ReceivedSMSList RENAME TO Away");
+			service.Receive();
+			TestDatabase.Execute(database, "ALTER TABLE Away RENAME TO ReceivedSMSList");
 			service.Receive();
 			service.Purge();
 			counts[0] = Count("GroupSMSStates") + Count("SimpleSMSStates") + Count("ReceivedSMSList");
@@ -90,6 +97,10 @@ namespace SMSServer.Tests
 			ini.WriteValue("DATABASE", "IntervalReceivedSMS", "3650");
 			service.Purge();
 			counts[1] = Count("GroupSMSStates") + Count("SimpleSMSStates") + Count("ReceivedSMSList");
+			// A group whose recipients can't be read gets nothing.
+			TestDatabase.Execute(database, "INSERT INTO GroupSMSList (recGroupID, egSMSText, smsSent) VALUES (1, 'Nobody', 0); ALTER TABLE RecipientList RENAME TO Away");
+			service.SendGroup();
+			TestDatabase.Execute(database, "ALTER TABLE Away RENAME TO RecipientList; DELETE FROM GroupSMSList WHERE egSMSText = 'Nobody'");
 			service.StopSMSServer();
 			log = LogText();
 		}
@@ -109,6 +120,7 @@ namespace SMSServer.Tests
 			StringAssert.Contains("SMS centre number set successfully", log);
 			StringAssert.Contains("Signal intensity: 62.5%", log);
 			StringAssert.DoesNotContain("Cannot read from COM port", log.Substring(wrongPinLog.Length));
+			StringAssert.Contains(" cstopb", portSettings);
 		}
 
 		[Test]
@@ -137,11 +149,34 @@ namespace SMSServer.Tests
 		}
 
 		[Test]
+		public void StartReadsTheIniOfTheAppSettingWhateverTheLanguage()
+		{
+			string iniFile = Path.Combine(TestDatabase.NewFolder(), "settings.ini");
+			new IniFile(iniFile).WriteValue("Modem", "PIN", "1234");
+			string config = typeof(GSMModem).Assembly.Location + ".config";
+			try
+			{
+				foreach (string language in new string[] { "", "<add key=\"Language\" value=\"German\" />" })
+				{
+					File.WriteAllText(config, "<configuration><appSettings><add key=\"ini file\" value=\"" + iniFile + "\" />" + language + "</appSettings></configuration>");
+					GSMModem service = new GSMModem();
+					Assert.IsFalse(service.StartSMSServer());
+					service.StopSMSServer();
+				}
+			}
+			finally
+			{
+				File.Delete(config);
+			}
+			StringAssert.Contains("no database name", File.ReadAllText(new IniFile(iniFile).ReadValue("LOG SETTINGS", "FileName", "")));
+		}
+
+		[Test]
 		public void GroupSMSGoesToEveryRecipientOfItsGroup()
 		{
 			string[] sent = File.ReadAllLines(outbox);
-			Assert.AreEqual("0021000C9124915000001000000ECD72999E769F41613A885E7603", sent[0]);
-			Assert.AreEqual("0021000A81905000002000000ECD72999E769F41613A885E7603", sent[1]);
+			Assert.AreEqual("0021000C9124915000001000000FCD72999E769F77A0301D442FBB01", sent[0]);
+			Assert.AreEqual("0021000A81905000002000000FCD72999E769F77A0301D442FBB01", sent[1]);
 			Assert.AreEqual("0", TestDatabase.Scalar(database, "SELECT COUNT(*) FROM GroupSMSList WHERE smsSent = 0"));
 			Assert.AreEqual("1|0|1", TestDatabase.Scalar(database, "SELECT smsMsgRef || '|' || smsState || '|' || recordID FROM GroupSMSStates WHERE usPhoneNumber = '+421 905 000001'"));
 			Assert.AreEqual("2|0|1", TestDatabase.Scalar(database, "SELECT smsMsgRef || '|' || smsState || '|' || recordID FROM GroupSMSStates WHERE usPhoneNumber = '0905000002'"));
@@ -161,6 +196,7 @@ namespace SMSServer.Tests
 		[Test]
 		public void ReceivedSMSAndDeliveryReportsAreStored()
 		{
+			StringAssert.Contains("DE7: ", log);
 			Assert.AreEqual("+421905123456|2026-12-13 10:20:30|hellohello;+421905123456|2026-12-13 10:20:30|A\u010d",
 				TestDatabase.Scalar(database, "SELECT group_concat(recSenderPhoneNumber || '|' || recSendTimeStamp || '|' || recSMSText, ';') FROM ReceivedSMSList WHERE recSMSText <> 'Old'"));
 			Assert.AreEqual("Short message received by the SME", TestDatabase.Scalar(database, "SELECT smsDeliveryStatus FROM GroupSMSStates WHERE smsMsgRef = '2'"));

@@ -33,9 +33,9 @@ namespace SMSService
 			set { dataBits = value; }
 		}
 	
-		public void GetStopBits(System.IO.Ports.StopBits stopBits)
+		public void GetStopBits(ref System.IO.Ports.StopBits stopBits)
 		{
- 			// 0 None, 1 One, 2 Two, 3 OnePointFive; other values match no case.
+ 			// 0 None, 1 One, 2 Two, 3 OnePointFive; other values match no case and leave stopBits as it is.
  			switch(this.stopBits)
 			{
  				case 0: stopBits = System.IO.Ports.StopBits.None; break;
@@ -50,9 +50,9 @@ namespace SMSService
 			this.stopBits = stopBits;
 		}
 
-		public void GetParity(System.IO.Ports.Parity parity)
+		public void GetParity(ref System.IO.Ports.Parity parity)
 		{
-			// 0 None, 1 Odd, 2 Even, 3 Mark, 4 Space; values outside 0 to 4 match no case.
+			// 0 None, 1 Odd, 2 Even, 3 Mark, 4 Space; values outside 0 to 4 match no case and leave parity as it is.
 			switch(this.parity)
 			{
 				case 0 : parity = System.IO.Ports.Parity.None; break;

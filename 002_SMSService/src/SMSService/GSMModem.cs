@@ -491,7 +491,7 @@ namespace SMSService
         {
             // Returns the number of unsent group rows, or -1 on a database error; rows read here
             // are marked sent right away.
-            int smsCount = 0;
+            int smsCount = 0, i = 0;
             sms = null;
             try
             {
@@ -516,17 +516,18 @@ namespace SMSService
                     if (reader.HasRows)
                     {
                         OleDbCommand oleDbCommand2 = oleDbConnection.CreateCommand();
-                        int i = 0;
                         while (reader.Read())
                         {
                             sms[i].ID = reader.GetInt32(reader.GetOrdinal("ID"));
-                            string text = reader.GetString(reader.GetOrdinal("egSMSText")).Trim();
+                            string text = reader.GetValue(reader.GetOrdinal("egSMSText")).ToString().Trim();
                             // Text of the form "groupID;message" overrides recGroupID; e.g.
-                            // "12;Hello" gives group 12 and text "Hello".
+                            // "12;Hello" gives group 12 and text "Hello". Text whose part before
+                            // the first ";" is not a number is sent whole to recGroupID.
                             int delimiterIndex = text.IndexOf(";");
-                            if (delimiterIndex > -1)
+                            int textGroupID;
+                            if (delimiterIndex > -1 && int.TryParse(text.Substring(0, delimiterIndex), out textGroupID))
                             {
-                                sms[i].groupID = Convert.ToInt32(text.Substring(0, delimiterIndex));
+                                sms[i].groupID = textGroupID;
                                 text = text.Remove(0, delimiterIndex + 1);
                             }
                             else
@@ -553,9 +554,11 @@ namespace SMSService
             }
             catch (Exception ex)
             {
-                // Non-database errors are only logged and the count is still returned, so the
-                // caller can get unfilled entries.
+                // Non-database errors are logged and only the rows read before the error are
+                // returned; they are already marked sent, the rest stay queued.
                 LogFile.AddLog("DE1_1: " + ex.Message, LogEvents.error);
+                Array.Resize(ref sms, i);
+                smsCount = i;
             }
             finally
             {
@@ -593,9 +596,9 @@ namespace SMSService
                 while (reader.Read())
                 {
                     recipients[i].ID = reader.GetInt32(reader.GetOrdinal("ID"));
-                    recipients[i].name = reader.GetString(reader.GetOrdinal("usName"));
-                    recipients[i].surname = reader.GetString(reader.GetOrdinal("usSurname"));
-                    string phoneNumber = reader.GetString(reader.GetOrdinal("usPhoneNumber")).Trim();
+                    recipients[i].name = reader.GetValue(reader.GetOrdinal("usName")).ToString();
+                    recipients[i].surname = reader.GetValue(reader.GetOrdinal("usSurname")).ToString();
+                    string phoneNumber = reader.GetValue(reader.GetOrdinal("usPhoneNumber")).ToString().Trim();
 
                     // v oznacenom kode musia byt nahradene znaky minus, zatvorka otvor a zatvor
                     phoneNumber = phoneNumber.TrimStart(chars);
@@ -603,7 +606,7 @@ namespace SMSService
                     phoneNumber = phoneNumber.Replace("(", "");
                     phoneNumber = phoneNumber.Replace(")", "");
                     recipients[i].phoneNumber = phoneNumber;
-                    recipients[i].description = reader.GetString(reader.GetOrdinal("usDescription"));
+                    recipients[i].description = reader.GetValue(reader.GetOrdinal("usDescription")).ToString();
                     ++i;
                 }
                 reader.Close();
@@ -654,10 +657,12 @@ namespace SMSService
             catch (OleDbException ex)
             {
                 LogFile.AddLog("DE3: " + ex.Message, LogEvents.error);
+                return false;
             }
             catch (Exception ex)
             {
                 LogFile.AddLog("DE3_1: " + ex.Message, LogEvents.error);
+                return false;
             }
             finally
             {
@@ -676,7 +681,7 @@ namespace SMSService
         private int GetCustomSMS(out CustomSMSStruct[] sms)
         {
             sms = null;
-            int smsCount = 0;
+            int smsCount = 0, i = 0;
             try
             {
                 OleDbCommand oleDbCommand = oleDbConnection.CreateCommand();
@@ -693,13 +698,12 @@ namespace SMSService
                     oleDbCommand.CommandText = string.Format("SELECT * FROM SimpleSMSList WHERE smsSent = 0");
                     reader = oleDbCommand.ExecuteReader();
                     OleDbCommand oleDbCommand2 = oleDbConnection.CreateCommand();
-                    int i = 0;
                     while (reader.Read())
                     {
                         sms[i].ID = reader.GetInt32(reader.GetOrdinal("ID"));
-                        sms[i].senderPhone = reader.GetString(reader.GetOrdinal("usSenderPhone")).Trim();
-                        sms[i].smsText = reader.GetString(reader.GetOrdinal("usSMSText")).Trim();
-                        sms[i].computerName = reader.GetString(reader.GetOrdinal("usComputerName"));
+                        sms[i].senderPhone = reader.GetValue(reader.GetOrdinal("usSenderPhone")).ToString().Trim();
+                        sms[i].smsText = reader.GetValue(reader.GetOrdinal("usSMSText")).ToString().Trim();
+                        sms[i].computerName = reader.GetValue(reader.GetOrdinal("usComputerName")).ToString();
                         sms[i].timeStamp = reader.GetValue(reader.GetOrdinal("usTimeStamp")).ToString();
                         oleDbCommand2.CommandText = string.Format("UPDATE SimpleSMSList SET smsSent = 1 WHERE ID = {0}", sms[i].ID);
                         oleDbCommand2.Transaction = oleDbConnection.BeginTransaction();
@@ -718,6 +722,8 @@ namespace SMSService
             catch (Exception ex)
             {
                 LogFile.AddLog("DE4_1: " + ex.Message, LogEvents.error);
+                Array.Resize(ref sms, i);
+                smsCount = i;
             }
             finally
             {
@@ -752,10 +758,12 @@ namespace SMSService
             catch (OleDbException ex)
             {
                 LogFile.AddLog("DE5: " + ex.Message, LogEvents.error);
+                return false;
             }
             catch (Exception ex)
             {
                 LogFile.AddLog("DE5_1: " + ex.Message, LogEvents.error);
+                return false;
             }
             finally
             {
@@ -772,8 +780,8 @@ namespace SMSService
             {
                 OleDbCommand oleDbCommand = oleDbConnection.CreateCommand();
                 // A reference found in GroupSMSStates picks that table; otherwise SimpleSMSStates
-                // is used. Message references repeat over time, so all rows with that value are
-                // updated.
+                // is used. Message references repeat over time, so only the newest row with that
+                // value is updated.
                 oleDbCommand.CommandText = string.Format("SELECT ID FROM GroupSMSStates WHERE smsMsgRef = {0}", msgRef);
                 oleDbConnection.Open();
                 OleDbDataReader reader = oleDbCommand.ExecuteReader();
@@ -781,9 +789,10 @@ namespace SMSService
                 if (reader.Read())
                     databaseTable = "GroupSMSStates";
                 reader.Close();
-                oleDbCommand.CommandText = string.Format("UPDATE {0} SET smsDeliveryTimestamp=?, smsDeliveryStatus=? WHERE smsMsgRef = {1}", databaseTable, msgRef);
+                oleDbCommand.CommandText = string.Format("UPDATE {0} SET smsDeliveryTimestamp=?, smsDeliveryStatus=? WHERE ID = (SELECT MAX(ID) FROM {0} WHERE smsMsgRef = ?)", databaseTable);
                 oleDbCommand.Parameters.AddWithValue("@smsDeliveryTimestamp", timestamp ?? string.Empty);
                 oleDbCommand.Parameters.AddWithValue("@smsDeliveryStatus", status ?? string.Empty);
+                oleDbCommand.Parameters.AddWithValue("@smsMsgRef", msgRef);
                 oleDbCommand.Transaction = oleDbConnection.BeginTransaction();
                 if (oleDbCommand.ExecuteNonQuery() == -1)
                 {
@@ -794,10 +803,12 @@ namespace SMSService
             catch (OleDbException ex)
             {
                 LogFile.AddLog("DE6: " + ex.Message, LogEvents.error);
+                return false;
             }
             catch (Exception ex)
             {
                 LogFile.AddLog("DE6_1: " + ex.Message, LogEvents.error);
+                return false;
             }
             finally
             {
@@ -830,10 +841,12 @@ namespace SMSService
             catch (OleDbException ex)
             {
                 LogFile.AddLog("DE7: " + ex.Message, LogEvents.error);
+                return false;
             }
             catch (Exception ex)
             {
                 LogFile.AddLog("DE7_1: " + ex.Message, LogEvents.error);    
+                return false;
             }
             finally
             {
@@ -966,8 +979,7 @@ namespace SMSService
                     }
                     try
                     {
-                        // The ID is quoted here, unlike the numeric IDs in the other deletes.
-                        oleDbCommand.CommandText = string.Format("DELETE FROM SimpleSMSList WHERE ID = '{0}'", item.sentID);
+                        oleDbCommand.CommandText = string.Format("DELETE FROM SimpleSMSList WHERE ID = {0}", item.sentID);
 
                         if (oleDbCommand.ExecuteNonQuery() == -1)
                             oleDbCommand.Transaction.Rollback();
@@ -1063,10 +1075,10 @@ namespace SMSService
         public GSMModem()
         {
             #region *** Loading culture info ***
-            // The UI culture follows the "Language" app setting; names other than "Slovak" or
-            // "English" give a null culture from the table.
+            // The UI culture follows the "Language" app setting; a missing setting or a name other
+            // than "Slovak" or "English" keeps the current culture.
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-            if (config.AppSettings.Settings.Count > 0)
+            if (config.AppSettings.Settings["Language"] != null)
             {
                 Hashtable LanguageHashTable = null;
                 LanguageHashTable = new Hashtable();
@@ -1074,7 +1086,7 @@ namespace SMSService
                 LanguageHashTable.Add("English", new CultureInfo("en"));
 
                 string language = config.AppSettings.Settings["Language"].Value;
-                Thread.CurrentThread.CurrentUICulture = (CultureInfo)LanguageHashTable[language];
+                Thread.CurrentThread.CurrentUICulture = (CultureInfo)LanguageHashTable[language] ?? Thread.CurrentThread.CurrentUICulture;
             }
 
             #endregion
@@ -1112,7 +1124,7 @@ namespace SMSService
             try {
                 #region *** Loading culture info ***
                 System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-                if (config.AppSettings.Settings.Count > 0)
+                if (config.AppSettings.Settings["Language"] != null)
                 {
                     Hashtable LanguageHashTable = null;
                     LanguageHashTable = new Hashtable();
@@ -1120,7 +1132,7 @@ namespace SMSService
                     LanguageHashTable.Add("English", new CultureInfo("en"));
 
                     string language = config.AppSettings.Settings["Language"].Value;
-                    Thread.CurrentThread.CurrentUICulture = (CultureInfo)LanguageHashTable[language];
+                    Thread.CurrentThread.CurrentUICulture = (CultureInfo)LanguageHashTable[language] ?? Thread.CurrentThread.CurrentUICulture;
                 }
                 
                 #endregion
@@ -1346,7 +1358,7 @@ namespace SMSService
             comPort.PortName = iniFile.ReadValue("COM PORT", "PortName", "COM1");
             comPort.BaudRate = Convert.ToInt32(iniFile.ReadValue("COM PORT", "BaudRate", "9600"));
             comPort.DataBits = Convert.ToInt32(iniFile.ReadValue("COM PORT", "DataBits", "8"));
-            comPort.SetStopBits(Convert.ToInt32(iniFile.ReadValue("COM PORT", "StopBits", "0")));
+            comPort.SetStopBits(Convert.ToInt32(iniFile.ReadValue("COM PORT", "StopBits", "1")));
             // This key is read from section "COM Port" while the other port keys use "COM PORT";
             // whether they match depends on the INI reader.
             comPort.SetParity(Convert.ToInt32(iniFile.ReadValue("COM Port", "Parity", "0")));
@@ -1375,10 +1387,14 @@ namespace SMSService
             modemSerialPort.PortName = comPort.PortName;
             modemSerialPort.BaudRate = comPort.BaudRate;
             modemSerialPort.DataBits = comPort.DataBits;
-            // Stop bits and parity go through comPort methods with the port's current values; the
-            // open port uses whatever those leave in place.
-            comPort.GetStopBits(modemSerialPort.StopBits);
-            comPort.GetParity(modemSerialPort.Parity);
+            // Stop bits and parity go through comPort methods, which leave the port's current
+            // values in place for settings they don't know.
+            StopBits stopBits = modemSerialPort.StopBits;
+            comPort.GetStopBits(ref stopBits);
+            modemSerialPort.StopBits = stopBits;
+            Parity parity = modemSerialPort.Parity;
+            comPort.GetParity(ref parity);
+            modemSerialPort.Parity = parity;
 
             try
             {
@@ -1511,7 +1527,7 @@ namespace SMSService
                 return false;
             }
 
-            if (ret.IndexOf("+CPIN: SIM PIN") > -1)
+            if (ret.IndexOf("+CPIN: SIM PIN") > -1 && ret.IndexOf("+CPIN: SIM PIN2") == -1)
             {
                 // Three extra read retries because the modem may be slow to answer after a PIN
                 // entry.
@@ -1529,13 +1545,11 @@ namespace SMSService
             }
             // PUK, PIN2 and PUK2 states are only logged; the service cannot unlock them and init
             // fails.
-            if (ret.IndexOf("+CPIN: SIM PUK") > -1)
+            if (ret.IndexOf("+CPIN: SIM PUK") > -1 && ret.IndexOf("+CPIN: SIM PUK2") == -1)
             {
                 LogFile.AddLog(Resources.puk_code_setting, LogEvents.always);
                 return false;
             }
-            // "+CPIN: SIM PIN" is also a substring of "+CPIN: SIM PIN2", so a PIN2 reply enters
-            // the PIN branch above first.
             if (ret.IndexOf("+CPIN: SIM PIN2") > -1)
             {
                 LogFile.AddLog(Resources.pin2_code_setting, LogEvents.always);
@@ -1600,10 +1614,10 @@ namespace SMSService
                     string timestamp = smsItem.timestamp;
 
                     RecipientData[] recipients;
-                    // Only the recipients array is used; the count is ignored. After a database
-                    // error recipients is null and the foreach below throws.
+                    // After a database error the count is 0 and recipients is null, so the message
+                    // goes to nobody.
                     result = GetRecipientsInGroup(groupId, out recipients);
-
+                    if (result > 0)
                     {
                         foreach (RecipientData recipient in recipients)
                         {
@@ -1697,14 +1711,14 @@ namespace SMSService
         protected bool ReadAllReceivedSMS()
         {
             // Loops until the modem lists no more stored messages, since each message is deleted
-            // once read.
+            // once stored.
             while (true)
             {
                 if (IsSMSServerRunning == false)
                     return true;
                 int smsPos = -1;
-                // If a message cannot be read, the same index comes back on the next pass, so this
-                // loop runs until the server stops.
+                // A message that cannot be read or stored stays on the modem and ends this pass, as
+                // the same index would come back at once; the next pass tries it again.
                 if (GetSMSIndex(out smsPos))
                 {
                     ReceivedSMSStruct sms;
@@ -1715,13 +1729,22 @@ namespace SMSService
                         if (sms.smsType != 6 && sms.smsType != 2) // 0x01000 nazaj odoslany a zacachovany v SC
                         {
                             if (WriteReceivedSMS(sms) == false)
+                            {
                                 LogFile.AddLog(Resources.error_write_received_sms, LogEvents.error);
+                                break;
+                            }
                         }
                         // SMS Status Report
                         else
                             if (WriteSMSDeliveryStatus(sms.messageReferenceNumber, sms.timeStamp, sms.smsStatusDescription) == false)
+                            {
                                 LogFile.AddLog(Resources.error_write_delivery, LogEvents.error);
+                                break;
+                            }
+                        DeleteSMS(smsPos);
                     }
+                    else
+                        break;
 
                 }
                 else
@@ -1849,9 +1872,7 @@ namespace SMSService
                         Resources.text_timestamp
                         ),
                         LogEvents.receiveSMS);
-                // The message is deleted from modem storage right after it is decoded, before it
-                // is written to the database; if that write fails, the message is gone.
-                DeleteSMS(smsPos);
+                // The caller deletes the message from modem storage once it is stored.
                 return true;
             }
             if (s.IndexOf("ERROR") > -1)

@@ -158,8 +158,16 @@ namespace SMSService
 				swLog.Close();
 				swLog = null;
 			}
-			// Appends to the file, creating it if absent.
-			swLog = new StreamWriter(fileName, true);
+			// Appends to the file, creating it if absent. Failures go to the event log and return
+			// false, so that AddLog starts a new file.
+			try
+			{
+				swLog = new StreamWriter(fileName, true);
+			}
+			catch (Exception e)
+			{
+				Service1.WriteToEventLog("OpenLastLogFile: " + e.Message, EventLogEntryType.Error);
+			}
 			if (swLog != null)
 				return true; // log file is OK; we can continue work
 			return false;
@@ -380,7 +388,7 @@ namespace SMSService
 					{
 						if (DateTime.Compare(dateOfFile, file.CreationTime) > 0)
 						{
-							dateOfFile = file.LastWriteTime;
+							dateOfFile = file.CreationTime;
 							fi = file;
 						}
 					}
