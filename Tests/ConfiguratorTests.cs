@@ -37,5 +37,28 @@ namespace SMSServer.Tests
 			Assert.AreEqual("Test connection", report.Controls["btnTestConnection"].Text);
 			form.Dispose();
 		}
+
+		[Test]
+		public void TheWindowsOpenWithAMissingOrUnknownLanguage()
+		{
+			string ini = Path.Combine(TestDatabase.NewFolder(), "settings.ini");
+			File.WriteAllText(ini, "[DATABASE]\nSMSServerDBName=/srv/sms/SMSServer.mdb\n");
+			string config = typeof(Form1).Assembly.Location + ".config";
+			try
+			{
+				foreach (string language in new string[] { "", "<add key=\"Language\" value=\"German\" />" })
+				{
+					File.WriteAllText(config, "<configuration><appSettings><add key=\"ini file\" value=\"" + ini + "\" />" + language + "</appSettings></configuration>");
+					Form1 form = new Form1();
+					Assert.AreEqual("/srv/sms/SMSServer.mdb", form.Controls["smsServiceReport1"].Controls["dataSourceTextBox"].Text);
+					form.Dispose();
+					new TestModemForm().Dispose();
+				}
+			}
+			finally
+			{
+				File.Delete(config);
+			}
+		}
 	}
 }

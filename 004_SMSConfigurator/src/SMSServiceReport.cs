@@ -100,16 +100,15 @@ namespace SMSConfigurator {
       public SMSServiceReport() {
         // Load settings from application configuration file
         System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetExecutingAssembly().Location);
-        if ( config.AppSettings.Settings.Count > 0 ) {
+        if ( config.AppSettings.Settings["Language"] != null ) {
           Hashtable hashLanguages = null;
 	      hashLanguages = new Hashtable();
           // Loading possiblle languages
 	      hashLanguages.Add("Slovak", new CultureInfo("sk"));
 	      hashLanguages.Add("English", new CultureInfo("en"));
-          // When any appSettings exist, Language must be present and be exactly Slovak or English.
-          // Otherwise the lookup yields null and the culture assignment throws.
+          // A Language other than Slovak or English keeps the current culture.
           string _sLanguage = config.AppSettings.Settings["Language"].Value;
-          System.Threading.Thread.CurrentThread.CurrentUICulture = (CultureInfo)hashLanguages[_sLanguage];
+          System.Threading.Thread.CurrentThread.CurrentUICulture = (CultureInfo)hashLanguages[_sLanguage] ?? System.Threading.Thread.CurrentThread.CurrentUICulture;
 
         }
         
@@ -426,6 +425,7 @@ namespace SMSConfigurator {
 	  form.SelectedPortName = SerialPort_Name;
 	  form.PinCode = Modem_PINcode;
 	  form.ShowDialog();
+	  form.Dispose();
 	}
   }
 }

@@ -15,7 +15,7 @@ namespace SMSConfigurator
         public TestModemForm()
         {            
             Configuration config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-            if (config.AppSettings.Settings.Count > 0)
+            if (config.AppSettings.Settings["Language"] != null)
             {
                 //Set a language
                 System.Collections.Hashtable cultures = null;
@@ -24,9 +24,9 @@ namespace SMSConfigurator
                 cultures.Add("English", new System.Globalization.CultureInfo("en"));
                 string actCulture = config.AppSettings.Settings["Language"].Value;
                 // This runs on the UI thread, so the resource texts appended later in Shown come
-                // out in this language. If any setting exists, a Language entry of Slovak or
-                // English is required, since other values are not in the table.
-                System.Threading.Thread.CurrentThread.CurrentUICulture = (System.Globalization.CultureInfo)cultures[actCulture];
+                // out in this language. A Language other than Slovak or English keeps the current
+                // culture, since other values are not in the table.
+                System.Threading.Thread.CurrentThread.CurrentUICulture = (System.Globalization.CultureInfo)cultures[actCulture] ?? System.Threading.Thread.CurrentThread.CurrentUICulture;
             }
             InitializeComponent();
         }
@@ -154,13 +154,14 @@ namespace SMSConfigurator
             }
             catch (Exception exc)
             {
-                // Any failure closes the port and ends the test, and the text appended so far
-                // stays in the window.
+                // Any failure closes the port and ends the test; the text appended so far stays in
+                // the window, followed by the error.
                 if (port.IsOpen)
                 {
                     port.Close();
                 }
                 Console.WriteLine(exc.Message);
+                richTextBox1.AppendText(exc.Message + "\n");
             }
         }
 
