@@ -31,7 +31,7 @@ namespace SMSServer.Tests
 			string target = TestDatabase.NewFolder();
 			string client = Path.Combine(target, "SMS Client");
 			Directory.CreateDirectory(client);
-			File.Copy(Path.Combine(TestDatabase.Root, "004_SMSConfigurator/bin/SMSClient.exe"), Path.Combine(client, "SMSClient.exe"));
+			File.Copy(Path.Combine(TestDatabase.Root, "SMSConfigurator/bin/SMSClient.exe"), Path.Combine(client, "SMSClient.exe"));
 			string[] languages = { "2", "Slovak", "1", "English", null, "English" };
 			for (int i = 0; i < languages.Length; i += 2)
 			{

@@ -24,7 +24,7 @@ namespace SMSServer.Tests
 		{
 			string file = Path.Combine(folder, "SMSServer.mdb");
 			File.WriteAllBytes(file, new byte[0]);
-			Execute(file, File.ReadAllText(Path.Combine(Root, "002_SMSService/src/SMSService/SMSServer.sql")));
+			Execute(file, File.ReadAllText(Path.Combine(Root, "SMSService/src/SMSService/SMSServer.sql")));
 			return file;
 		}
 

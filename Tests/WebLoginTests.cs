@@ -25,7 +25,7 @@ namespace SMSServer.Tests
 		{
 			folder = TestDatabase.NewFolder();
 			string site = Path.Combine(folder, "site");
-			string source = Path.Combine(TestDatabase.Root, "001_part/src");
+			string source = Path.Combine(TestDatabase.Root, "WebSMSClient/src");
 			Directory.CreateDirectory(Path.Combine(site, "bin"));
 			Directory.CreateDirectory(Path.Combine(site, "App_Data"));
 			foreach (string file in new string[] { "index.aspx", "index.aspx.cs", "web.config", "bin/WebSMSClient.dll", "bin/OleDb.dll" })
