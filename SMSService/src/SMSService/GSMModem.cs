@@ -106,7 +106,7 @@ namespace SMSService
             // 330. Anything else makes Convert.ToInt32 throw.
             int number = Convert.ToInt32(error);
 
-            if ((index = errorString.IndexOf("+CME ERROR:")) > -1)
+            if (errorString.IndexOf("+CME ERROR:") > -1)
             {
                 LogFile.AddLog(string.Format("CME Error {0}: {1}", number, GetCMEErrorDescription(number)), LogEvents.error);
             }
@@ -1080,8 +1080,7 @@ namespace SMSService
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
             if (config.AppSettings.Settings["Language"] != null)
             {
-                Hashtable LanguageHashTable = null;
-                LanguageHashTable = new Hashtable();
+                Hashtable LanguageHashTable = new Hashtable();
                 LanguageHashTable.Add("Slovak", new CultureInfo("sk"));
                 LanguageHashTable.Add("English", new CultureInfo("en"));
 
@@ -1091,7 +1090,7 @@ namespace SMSService
 
             #endregion
 
-            // Reads time out after 5 s and writes after 3 s; ReadThreadMethod's retry count works
+            // Reads time out after 5 s and writes after 3 s; ReadModemAnswer's retry count works
             // in units of this read timeout.
             modemSerialPort.ReadTimeout = 5000;
             modemSerialPort.WriteTimeout = 3000;
@@ -1099,8 +1098,6 @@ namespace SMSService
             // set.
             modemSerialPort.DtrEnable = true;
             modemSerialPort.RtsEnable = true;
-
-            CultureInfo cultureInfo = Thread.CurrentThread.CurrentUICulture;
         }
         #endregion
         #region *** Public Methods ***
@@ -1126,8 +1123,7 @@ namespace SMSService
                 System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
                 if (config.AppSettings.Settings["Language"] != null)
                 {
-                    Hashtable LanguageHashTable = null;
-                    LanguageHashTable = new Hashtable();
+                    Hashtable LanguageHashTable = new Hashtable();
                     LanguageHashTable.Add("Slovak", new CultureInfo("sk"));
                     LanguageHashTable.Add("English", new CultureInfo("en"));
 
@@ -1333,10 +1329,9 @@ namespace SMSService
             {
                 if (config.AppSettings.Settings.Count > 0)
                 {
-                    string fileName;
                     // An "ini file" app setting wins; an empty value or no app settings at all
                     // falls back to the INI name in the current directory.
-                    fileName = config.AppSettings.Settings["ini file"].Value;
+                    string fileName = config.AppSettings.Settings["ini file"].Value;
                     if (fileName.Length > 0)
                         iniFile = new SMSConfigurator.IniFile(fileName);
                     else
@@ -1490,9 +1485,8 @@ namespace SMSService
                 {
                     ret = ret.Remove(0, index + 1);
                     index = ret.IndexOf(",");
-                    int count = ret.Length;
                     // Assumes a comma follows; without one, index is -1 and Remove throws.
-                    ret = ret.Remove(index, count - index);
+                    ret = ret.Remove(index, ret.Length - index);
                     char[] charsToTrim = { ' ' };
                     ret.TrimStart(charsToTrim);
                     ret.TrimEnd(charsToTrim);
@@ -1764,7 +1758,7 @@ namespace SMSService
             int dataLength = pdu.ConvertToPDUFormat();
             Thread.Sleep(500);
             // The length passed to +CMGS comes from the PDU conversion; the modem then answers
-            // with a prompt, which ReadThreadMethod detects.
+            // with a prompt, which ReadModemAnswer detects.
             string s = SendATCommandAndReceiveAnswer(string.Format("AT+CMGS={0}\r", dataLength));
             Thread.Sleep(1000);
             // The PDU body ends with Ctrl+Z (0x1A), which tells the modem to send; three extra
@@ -1778,8 +1772,7 @@ namespace SMSService
                 // the message reference number before the next carriage return.
                 s = s.Remove(0, index + 6);
                 index = s.IndexOf("\r");
-                int stringLenghtd = s.Length;
-                s = s.Remove(index, stringLenghtd - index);
+                s = s.Remove(index, s.Length - index);
                 // The message reference returned here is stored and later matched to the delivery
                 // report by WriteSMSDeliveryStatus.
                 int messageRef = Convert.ToInt32(s);
@@ -1813,20 +1806,17 @@ namespace SMSService
                 index = s.IndexOf(",");
                 if (index > -1)
                 {
-                    string first = s.Substring(0, index);
                     s = s.Remove(0, index + 1);
                 }
                 index = s.IndexOf(",");
                 if (index > -1)
                 {
-                    string first = s.Substring(0, index);
                     s = s.Remove(0, index + 1);
                 }
 
                 index = s.IndexOf("\r");
                 if (index > -1)
                 {
-                    string first = s.Substring(0, index);
                     s = s.Remove(0, index + 1);
                 }
 
@@ -1984,7 +1974,7 @@ namespace SMSService
             // command pays this delay.
             Thread.Sleep(500);
 
-            ReadThreadMethod(repeatReadingAfterTimeout);
+            ReadModemAnswer(repeatReadingAfterTimeout);
             string ret = modemAnswer;
 
             LogFile.AddLog("<< " + modemAnswer, LogEvents.modemCommands);
@@ -2007,7 +1997,7 @@ namespace SMSService
             return ret;
         }
         // Citacia metoda
-        protected void ReadThreadMethod(byte repeatReadingAfterTimeout)
+        protected void ReadModemAnswer(byte repeatReadingAfterTimeout)
         {
             // modemAnswer is a shared field reset for each command, so only one command may be in
             // flight at a time.

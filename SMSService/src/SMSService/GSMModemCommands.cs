@@ -48,8 +48,7 @@ namespace SMSService
 		/// </summary>
 		public static string SendSMS(int smsLength, string text)
 		{
-			char ch0x1A = (char)0x1A;
-			return String.Format("AT+CMGS={0}\r{1}{2}", smsLength.ToString(), text, ch0x1A);			
+			return String.Format("AT+CMGS={0}\r{1}\u001A", smsLength, text);			
 		}
 
 		public static string ReadSMS(int position)

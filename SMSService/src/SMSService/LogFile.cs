@@ -12,15 +12,15 @@ namespace SMSService
 	/// </summary>
 	public enum LogEvents : uint
 	{
-		logOff      = (uint)0x00000000, /* log off */
-		logOn       = (uint)0x80000000, /* log on */
-		error       = (uint)0x00000001, /* errors */
-		warning     = (uint)0x00000002, /* warning messages */
-		normal      = (uint)0x00000004, /* normal messages */
-		sendSMS     = (uint)0x00000008, /* send SMS */
-		receiveSMS  = (uint)0x00000010, /* receive SMS */
-		modemCommands = (uint)0x00000020, /* modem commands */
-		always      = (uint)0xFFFFFFFF  /* always */
+		logOff      = 0x00000000, /* log off */
+		logOn       = 0x80000000, /* log on */
+		error       = 0x00000001, /* errors */
+		warning     = 0x00000002, /* warning messages */
+		normal      = 0x00000004, /* normal messages */
+		sendSMS     = 0x00000008, /* send SMS */
+		receiveSMS  = 0x00000010, /* receive SMS */
+		modemCommands = 0x00000020, /* modem commands */
+		always      = 0xFFFFFFFF  /* always */
 	}
 
 	/// <summary>
@@ -38,9 +38,9 @@ namespace SMSService
 		private static StreamWriter swLog = null;
 		private static string currentDirectory;
 
-		public static void LoadAllSettings(IniFile iniFilePath)
+		public static void LoadAllSettings(IniFile settings)
 		{
-			iniFile = iniFilePath;
+			iniFile = settings;
 			// Sizes are in megabytes; a non-numeric value makes Convert.ToInt32 throw
 			// FormatException.
 			filesCount = Convert.ToInt32(iniFile.ReadValue("LOG SETTINGS", "NrOfFiles", "5"));
