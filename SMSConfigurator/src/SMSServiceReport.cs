@@ -101,14 +101,13 @@ namespace SMSConfigurator {
         // Load settings from application configuration file
         System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetExecutingAssembly().Location);
         if ( config.AppSettings.Settings["Language"] != null ) {
-          Hashtable hashLanguages = null;
-	      hashLanguages = new Hashtable();
+          Hashtable hashLanguages = new Hashtable();
           // Loading possiblle languages
 	      hashLanguages.Add("Slovak", new CultureInfo("sk"));
 	      hashLanguages.Add("English", new CultureInfo("en"));
           // A Language other than Slovak or English keeps the current culture.
-          string _sLanguage = config.AppSettings.Settings["Language"].Value;
-          System.Threading.Thread.CurrentThread.CurrentUICulture = (CultureInfo)hashLanguages[_sLanguage] ?? System.Threading.Thread.CurrentThread.CurrentUICulture;
+          string language = config.AppSettings.Settings["Language"].Value;
+          System.Threading.Thread.CurrentThread.CurrentUICulture = (CultureInfo)hashLanguages[language] ?? System.Threading.Thread.CurrentThread.CurrentUICulture;
 
         }
         

@@ -18,8 +18,7 @@ namespace SMSConfigurator
             if (config.AppSettings.Settings["Language"] != null)
             {
                 //Set a language
-                System.Collections.Hashtable cultures = null;
-                cultures = new System.Collections.Hashtable();
+                System.Collections.Hashtable cultures = new System.Collections.Hashtable();
                 cultures.Add("Slovak", new System.Globalization.CultureInfo("sk"));
                 cultures.Add("English", new System.Globalization.CultureInfo("en"));
                 string actCulture = config.AppSettings.Settings["Language"].Value;

@@ -45,9 +45,7 @@ namespace SetupClassLibrary_Client
             INI.WriteValue("DATABASE", "SMSServerDBProvider", "Microsoft.Jet.OLEDB.4.0");
             System.IO.Directory.CreateDirectory(InstDir + @"\SMS Client\Log");
 
-            System.Configuration.Configuration config = null;
-
-            config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.IO.Path.Combine(InstDir, @"SMS Client\SMSClient.exe"));
+            System.Configuration.Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.IO.Path.Combine(InstDir, @"SMS Client\SMSClient.exe"));
 
             // Clearing first matters because adding an existing key to this collection appends the
             // new value after a comma instead of replacing it. It also drops any other keys in
